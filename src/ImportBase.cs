@@ -11,6 +11,7 @@ using NPOI.XSSF.UserModel;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using Talrenia.Common.EFCore;
@@ -160,11 +161,10 @@ namespace Talrenia.Common.Excel
             if (cell != null)
             {
                 // Numeric and formula cells go through the double's string form. For example, 3.5
-                // gives "3.5" and then 3.5m, but 0.0000001 prints as "1E-07", which
-                // decimal.TryParse rejects by default, so it yields null.
+                // gives "3.5" and then 3.5m; 0.0000001 prints as "1E-07", so the exponent is allowed.
                 if (cell.CellType == CellType.Numeric || cell.CellType == CellType.Formula)
                 {
-                    if (decimal.TryParse(cell.NumericCellValue.ToString(), out decimal outDecimal))
+                    if (decimal.TryParse(cell.NumericCellValue.ToString(), NumberStyles.Float, CultureInfo.CurrentCulture, out decimal outDecimal))
                     {
                         value = outDecimal;
                     }

@@ -160,9 +160,10 @@ namespace Talrenia.Common.Excel
             var cell = row.GetCell(column, MissingCellPolicy.RETURN_BLANK_AS_NULL);
             if (cell != null)
             {
-                // Numeric and formula cells go through the double's string form. For example, 3.5
-                // gives "3.5" and then 3.5m; 0.0000001 prints as "1E-07", so the exponent is allowed.
-                if (cell.CellType == CellType.Numeric || cell.CellType == CellType.Formula)
+                // Numeric cells and formulas with a numeric result go through the double's string form.
+                // For example, 3.5 gives "3.5" and then 3.5m; 0.0000001 prints as "1E-07", so the
+                // exponent is allowed.
+                if (cell.CellType == CellType.Numeric || (cell.CellType == CellType.Formula && cell.CachedFormulaResultType == CellType.Numeric))
                 {
                     if (decimal.TryParse(cell.NumericCellValue.ToString(), NumberStyles.Float, CultureInfo.CurrentCulture, out decimal outDecimal))
                     {
@@ -216,7 +217,7 @@ namespace Talrenia.Common.Excel
             var cell = row.GetCell(column, MissingCellPolicy.RETURN_BLANK_AS_NULL);
             if (cell != null)
             {
-                if (cell.CellType == CellType.Numeric || cell.CellType == CellType.Formula)
+                if (cell.CellType == CellType.Numeric || (cell.CellType == CellType.Formula && cell.CachedFormulaResultType == CellType.Numeric))
                 {
                     // There is no rounding: 3.0 prints as "3" and parses, but 3.5 gives "3.5",
                     // fails int.TryParse and becomes null, or 0 when nullable is false.

@@ -124,6 +124,21 @@ namespace Talrenia.Common.Tests
             Assert.Equal(3.5m, ImportBase.ParseDecimal(row, 0, true));
             Assert.Equal(3, ImportBase.ParseInteger(row, 1, true));
             Assert.Null(ImportBase.ParseInteger(row, 0, true));
+            // Formula cells: a numeric result is read, a text or error result gives null.
+            row.CreateCell(2).SetCellFormula("1+2");
+            row.GetCell(2).SetCellValue(3.0);
+            row.CreateCell(3).SetCellFormula("\"a\"&\"b\"");
+            row.GetCell(3).SetCellValue("ab");
+            row.CreateCell(4).SetCellFormula("1/0");
+            row.GetCell(4).SetCellErrorValue(FormulaError.DIV0.Code);
+            Assert.Equal(3m, ImportBase.ParseDecimal(row, 2, true));
+            Assert.Equal(3, ImportBase.ParseInteger(row, 2, true));
+            foreach (int column in new[] { 3, 4 })
+            {
+                Assert.Equal(CellType.Formula, row.GetCell(column).CellType);
+                Assert.Null(ImportBase.ParseDecimal(row, column, true));
+                Assert.Null(ImportBase.ParseInteger(row, column, true));
+            }
         }
 
         [Fact]

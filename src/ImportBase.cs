@@ -232,9 +232,9 @@ namespace Talrenia.Common.Excel
                 }
                 else
                 {
-                    if (int.TryParse((cell.ToString() ?? "").Trim(), out var outDecimal))
+                    if (int.TryParse((cell.ToString() ?? "").Trim(), out var outInt))
                     {
-                        value = outDecimal;
+                        value = outInt;
                     }
                     else
                     {
